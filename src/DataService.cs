@@ -7,6 +7,16 @@ namespace VelviVex;
 
 public static partial class DataService
 {
+    /// <summary>
+    /// The ledger lives under the user's local application data folder; BackupWindow copies this
+    /// same file, and the document windows read CompanyLogo beside it.
+    /// </summary>
+    private static string DataFolder => Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        "RalrofenBusiness");
+
+    private static string DatabaseFile => Path.Combine(DataFolder, "RalrofenBusiness.db");
+
     private static string ConnectionString => $"Data Source={DatabaseFile}";
 
     /// <summary>
