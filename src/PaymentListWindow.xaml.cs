@@ -87,9 +87,8 @@ public partial class PaymentListWindow : Window
             return;
         }
 
-        // Opens in read-only mode even from the edit button, yet the grid still reloads when the
-        // dialog returns true.
-        var window = new PaymentWindow(selectedPayment.Id, readOnly: true)
+        // Opens the payment loaded for editing; the grid reloads when the dialog returns true.
+        var window = new PaymentWindow(selectedPayment.Id, editMode: true)
         {
             Owner = this
         };
