@@ -38,7 +38,7 @@ public partial class NewEntryWindow : Window
         LoadItems("支出");
 
         cmbTaxCategory.SelectedIndex = 0;
-        // The status list is ordered 未決済, 決済済, so index 1 is 決済済.
+        // The status list is ordered 未決済, 決済済, 決済不能, so index 1 is 決済済.
         cmbSettlementStatus.SelectedIndex = 1; // 既定は「決済済」
 
         dpSettlementDueDate.SelectedDate = null;
