@@ -590,8 +590,19 @@ public static partial class DataService
                     }
                 }
 
-                // Commit happens only after every line is inserted. If any line fails, the catch
-                // rolls back the whole invoice and its number.
+                // The ledger entry is written inside the same transaction, with the new invoice's
+                // number and issue date, as SaveInvoice does.
+                delivery.DocumentNumber = invoiceNumber;
+                delivery.IssueDate = issueDate;
+
+                CreateOrUpdateInvoiceBookEntry(
+                    connection,
+                    transaction,
+                    invoiceDocumentId,
+                    delivery);
+
+                // Commit happens only after every line and the ledger entry are written. If any
+                // fails, the catch rolls back the whole invoice and its number.
                 transaction.Commit();
 
                 return invoiceDocumentId;
