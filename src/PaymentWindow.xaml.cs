@@ -357,11 +357,15 @@ namespace VelviVex
                     x.Id == invoice.CustomerId.Value);
 
                 // Changing the customer here re-runs CustomerComboBox_SelectionChanged, which
-                // rebuilds the invoice list and resets it to the no-invoice entry.
+                // rebuilds the invoice list and resets it to the no-invoice entry, so the chosen
+                // invoice is selected again in the rebuilt list.
                 if (customer != null &&
                     CustomerComboBox.SelectedItem != customer)
                 {
                     CustomerComboBox.SelectedItem = customer;
+                    InvoiceComboBox.SelectedItem = InvoiceComboBox.Items
+                        .OfType<InvoiceChoice>()
+                        .FirstOrDefault(x => x.DocumentId == invoice.Id);
                 }
             }
 

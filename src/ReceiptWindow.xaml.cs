@@ -343,8 +343,12 @@ namespace VelviVex
                 return;
 
             // After load, this selection can change the customer. The customer handler then
-            // rebuilds both lists and resets them to "none".
+            // rebuilds both lists and resets them to "none", so the payment is selected again.
             SelectCustomer(payment.CustomerId);
+
+            PaymentComboBox.SelectedItem = PaymentComboBox.Items
+                .OfType<PaymentChoice>()
+                .FirstOrDefault(x => x.PaymentId == paymentId);
 
             AmountTextBox.Text =
                 payment.Amount.ToString(
@@ -386,7 +390,12 @@ namespace VelviVex
             if (invoice == null)
                 return;
 
+            // A changed customer resets both lists to "none", so the invoice is selected again.
             SelectCustomer(invoice.CustomerId);
+
+            InvoiceComboBox.SelectedItem = InvoiceComboBox.Items
+                .OfType<InvoiceChoice>()
+                .FirstOrDefault(x => x.DocumentId == invoiceId);
 
             AmountTextBox.Text =
                 invoice.TotalAmount.ToString(
