@@ -64,6 +64,7 @@ namespace VelviVex
                 }
 
                 // Overwrite is allowed because the user chose this path in the save dialog.
+                SqliteConnection.ClearAllPools();
                 File.Copy(databasePath, dialog.FileName, true);
 
                 System.Windows.MessageBox.Show(
@@ -166,6 +167,7 @@ WHERE type = 'table'
                 folder,
                 $"RalrofenBusiness_BeforeRestore_{DateTime.Now:yyyyMMdd_HHmmss}.db");
 
+            SqliteConnection.ClearAllPools();
             File.Copy(databasePath, safetyBackup, true);
 
             return safetyBackup;
@@ -237,6 +239,7 @@ WHERE type = 'table'
 
                 try
                 {
+                    SqliteConnection.ClearAllPools();
                     File.Copy(backupPath, databasePath, true);
                 }
                 catch
@@ -246,6 +249,7 @@ WHERE type = 'table'
                     if (!string.IsNullOrWhiteSpace(safetyBackupPath) &&
                         File.Exists(safetyBackupPath))
                     {
+                        SqliteConnection.ClearAllPools();
                         File.Copy(safetyBackupPath, databasePath, true);
                     }
 
