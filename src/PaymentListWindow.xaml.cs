@@ -72,7 +72,7 @@ public partial class PaymentListWindow : Window
 
     /// <summary>
     /// Shared by the edit button and double-click so both paths check selection and open the same
-    /// read-only dialog.
+    /// edit dialog.
     /// </summary>
     private void OpenSelectedPayment()
     {
