@@ -779,9 +779,8 @@ public static partial class DataService
         using var command =
             connection.CreateCommand();
 
-        // INSERT OR IGNORE silently does nothing when the insert hits a constraint, such as a
-        // uniqueness rule on Name if the table has one. In that case a previously deactivated
-        // method with the same name stays inactive.
+        // INSERT OR IGNORE does nothing when a method with this name is already in the table,
+        // active or deleted; the UPDATE below makes a deleted one active again in its old place.
         command.CommandText = @"
                 INSERT OR IGNORE INTO PaymentMethods
                     (Name, DisplayOrder, IsActive)
@@ -799,6 +798,14 @@ public static partial class DataService
         command.Parameters.AddWithValue(
             "$name",
             name);
+
+        command.ExecuteNonQuery();
+
+        command.CommandText = @"
+                UPDATE PaymentMethods
+                SET IsActive = 1
+                WHERE Name = $name;
+            ";
 
         command.ExecuteNonQuery();
     }

@@ -190,6 +190,10 @@ public class SettingsTests : TestData
 
         DataService.DeletePaymentMethod("手形");
         Assert.Equal(new[] { "現金", "銀行振込", "クレジットカード" }, DataService.LoadPaymentMethods());
+
+        // A deleted method added again comes back in its old place.
+        DataService.AddPaymentMethod("手形");
+        Assert.Equal(new[] { "現金", "銀行振込", "手形", "クレジットカード" }, DataService.LoadPaymentMethods());
     }
 
     [Fact]
