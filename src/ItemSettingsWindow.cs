@@ -22,11 +22,14 @@ namespace VelviVex
         }
 
         /// <summary>
-        /// Runs each time the window opens. Whether repeated names are skipped is up to
-        /// DataService.AddItem.
+        /// Runs each time the window opens, but writes the defaults only while no item is stored,
+        /// so a deleted default stays deleted.
         /// </summary>
         private void CreateDefaultItems()
         {
+            if (DataService.LoadItems("支出").Count > 0 || DataService.LoadItems("収入").Count > 0)
+                return;
+
             string[] expense = {
                 "食費",
                 "交通費",
