@@ -706,6 +706,8 @@ public partial class NewEntryWindow : Window
             DataService.UpdateEntry(entry);
             DataService.SaveBookEntryTaxDetails(entry.Id, bookEntryTaxDetails);
             MessageBox.Show("更新しました。");
+            // The cleared form below is a new entry, so the next save adds it.
+            editingEntry = null;
         }
 
         // The form stays open for the next entry and keeps the date, type, item and payment
