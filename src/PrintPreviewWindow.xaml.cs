@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Documents;
+using System.Windows.Threading;
 
 namespace VelviVex
 {
@@ -106,16 +107,15 @@ namespace VelviVex
 
         private void btnPrevious_Click(object sender, RoutedEventArgs e)
         {
-            // The label is refreshed straight away because the viewer raises no event this window
-            // listens to.
+            // The viewer moves to the page on its next layout, so the label is refreshed after it.
             documentViewer.PreviousPage();
-            UpdatePageDisplay();
+            Dispatcher.BeginInvoke(new Action(UpdatePageDisplay), DispatcherPriority.Background);
         }
 
         private void btnNext_Click(object sender, RoutedEventArgs e)
         {
             documentViewer.NextPage();
-            UpdatePageDisplay();
+            Dispatcher.BeginInvoke(new Action(UpdatePageDisplay), DispatcherPriority.Background);
         }
 
         private void btnPrint_Click(object sender, RoutedEventArgs e)
