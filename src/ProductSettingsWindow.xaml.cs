@@ -93,8 +93,8 @@ namespace VelviVex
             ProductCodeTextBox.Text = selectedProduct.ProductCode;
             ProductNameTextBox.Text = selectedProduct.ProductName;
             UnitComboBox.Text = selectedProduct.Unit;
-            // The "0" format shows the price as a whole number, so 1200.6 appears as "1201".
-            UnitPriceTextBox.Text = selectedProduct.UnitPrice.ToString("0", CultureInfo.InvariantCulture);
+            // The "0.##" format keeps up to two decimals, so 1200.6 appears as "1200.6".
+            UnitPriceTextBox.Text = selectedProduct.UnitPrice.ToString("0.##", CultureInfo.InvariantCulture);
             NoteTextBox.Text = selectedProduct.Note;
             SetTaxRate(selectedProduct.TaxRate);
         }
