@@ -30,8 +30,7 @@ namespace VelviVex
             ProductComboBox.ItemsSource = DataService.LoadProducts();
             DetailDataGrid.ItemsSource = detailRows;
 
-            // The number is taken for today. After a new save, the next one is taken for the
-            // selected issue date instead.
+            // The number is taken for today. After a new save, the form keeps the saved number.
             DocumentNumberTextBox.Text =
                 DataService.GetNextDeliveryNumber(DateTime.Today);
 
@@ -67,7 +66,7 @@ namespace VelviVex
                     MessageBoxButton.OK,
                     MessageBoxImage.Information);
 
-                Close();
+                Loaded += (sender, e) => Close();
                 return;
             }
 
@@ -205,10 +204,10 @@ namespace VelviVex
             UnitTextBox.Text =
                 product.Unit;
 
-            // The product price is shown with no decimals, while a grid row's price is shown with
-            // up to two (see DetailDataGrid_SelectionChanged).
+            // The product price is shown with up to two decimals, as a grid row's price is (see
+            // DetailDataGrid_SelectionChanged).
             UnitPriceTextBox.Text =
-                product.UnitPrice.ToString("0");
+                product.UnitPrice.ToString("0.##");
 
             TaxRateTextBox.Text =
                 product.TaxRate.ToString("0.##");
@@ -754,7 +753,7 @@ namespace VelviVex
                 // =============================
                 else
                 {
-                    DataService.SaveDelivery(document);
+                    editingDocumentId = DataService.SaveDelivery(document);
 
                     MessageBox.Show(
                         "納品書を保存しました。\n\n" +
@@ -762,10 +761,6 @@ namespace VelviVex
                         "保存完了",
                         MessageBoxButton.OK,
                         MessageBoxImage.Information);
-
-                    // 次の納品番号を生成する
-                    DocumentNumberTextBox.Text =
-                        DataService.GetNextDeliveryNumber(IssueDatePicker.SelectedDate.Value);
                 }
             }
             catch (Exception ex)

@@ -54,9 +54,9 @@ public partial class EstimateWindow : Window
                 MessageBoxImage.Information
             );
 
-            // Close here ends the window opened for a missing estimate. The return stops the
-            // fields from being filled.
-            Close();
+            // The window is closed once it has loaded, since a window closed in its constructor
+            // cannot be shown by the caller. The return stops the fields from being filled.
+            Loaded += (sender, e) => Close();
             return;
         }
 
@@ -155,7 +155,7 @@ public partial class EstimateWindow : Window
         }
 
         UnitTextBox.Text = product.Unit;
-        UnitPriceTextBox.Text = product.UnitPrice.ToString("0");
+        UnitPriceTextBox.Text = product.UnitPrice.ToString("0.##");
         TaxRateTextBox.Text = product.TaxRate.ToString("0.##");
     }
 
@@ -514,17 +514,13 @@ public partial class EstimateWindow : Window
             }
             else
             {
-                DataService.SaveEstimate(document);
+                editingDocumentId = DataService.SaveEstimate(document);
                 MessageBox.Show(
                     "見積書を保存しました。\n\n見積番号：" + document.DocumentNumber,
                     "保存完了",
                     MessageBoxButton.OK,
                     MessageBoxImage.Information
                 );
-
-                // After a new save, the number box moves on to the next number for the chosen
-                // issue date. editingDocumentId is not set here, and the rows stay on screen.
-                DocumentNumberTextBox.Text = DataService.GetNextEstimateNumber(IssueDatePicker.SelectedDate.Value);
             }
         }
         catch (Exception ex)

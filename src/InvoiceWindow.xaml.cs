@@ -69,7 +69,7 @@ public partial class InvoiceWindow : Window
                 MessageBoxButton.OK,
                 MessageBoxImage.Information);
 
-            Close();
+            Loaded += (sender, e) => Close();
 
             return;
         }
@@ -174,7 +174,7 @@ public partial class InvoiceWindow : Window
         UnitTextBox.Text = product.Unit;
         // Selecting a product fills in its defaults. They can still be edited before the row is
         // added.
-        UnitPriceTextBox.Text = product.UnitPrice.ToString("0");
+        UnitPriceTextBox.Text = product.UnitPrice.ToString("0.##");
         TaxRateTextBox.Text = product.TaxRate.ToString("0.##");
     }
 
@@ -571,7 +571,7 @@ public partial class InvoiceWindow : Window
             }
             else
             {
-                DataService.SaveInvoice(document);
+                editingDocumentId = DataService.SaveInvoice(document);
 
                 MessageBox.Show(
                     "請求書を保存しました。\n\n" +
@@ -579,11 +579,6 @@ public partial class InvoiceWindow : Window
                     "保存完了",
                     MessageBoxButton.OK,
                     MessageBoxImage.Information);
-
-                // A new number is drawn only after a successful first save, using the selected
-                // issue date. Updates keep the existing number.
-                DocumentNumberTextBox.Text =
-                    DataService.GetNextInvoiceNumber(IssueDatePicker.SelectedDate.Value);
             }
         }
         catch (Exception ex)

@@ -201,6 +201,9 @@ namespace VelviVex
                 InvoiceComboBox.SelectedItem = choice;
             }
 
+            // The invoice handler is skipped before load, so the tax inputs are disabled here.
+            UpdateTaxInputState();
+
             // Invariant culture with format "0" writes a plain integer without group separators,
             // which the current-culture parser reads back.
             AmountTextBox.Text =
@@ -219,7 +222,7 @@ namespace VelviVex
                     MessageBoxButton.OK,
                     MessageBoxImage.Warning);
 
-                Close();
+                Loaded += (sender, e) => Close();
                 return;
             }
 
@@ -262,6 +265,8 @@ namespace VelviVex
                 {
                     InvoiceComboBox.SelectedItem = choice;
                 }
+
+                UpdateTaxInputState();
             }
             else
             {

@@ -420,7 +420,7 @@ namespace VelviVex
                     MessageBoxButton.OK,
                     MessageBoxImage.Information);
 
-                Close();
+                Loaded += (sender, e) => Close();
                 return;
             }
 
