@@ -943,10 +943,10 @@ namespace VelviVex
                             Id = reader.GetInt64(0),
                             DocumentNumber = GetString(reader, 1),
                             SourceDocumentId = reader.IsDBNull(2)
-                                ? (long?)null
+                                ? null
                                 : reader.GetInt64(2),
                             CustomerId = reader.IsDBNull(3)
-                                ? (long?)null
+                                ? null
                                 : reader.GetInt64(3),
                             IssueDate = System.DateTime.Parse(
                                 reader.GetString(4)
@@ -1022,7 +1022,7 @@ namespace VelviVex
                                 {
                                     Id = reader.GetInt64(0),
                                     ProductId = reader.IsDBNull(1)
-                                        ? (long?)null
+                                        ? null
                                         : reader.GetInt64(1),
                                     Description = GetString(reader, 2),
                                     Quantity = reader.GetDecimal(3),
@@ -1090,7 +1090,7 @@ namespace VelviVex
                                     Id = reader.GetInt64(0),
                                     DocumentNumber = GetString(reader, 1),
                                     CustomerId = reader.IsDBNull(2)
-                                        ? (long?)null
+                                        ? null
                                         : reader.GetInt64(2),
                                     IssueDate = System.DateTime.Parse(
                                         reader.GetString(3)

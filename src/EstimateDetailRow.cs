@@ -1,8 +1,3 @@
-using ClosedXML.Excel;
-using Microsoft.Win32;
-using System.Windows;
-using System.Windows.Controls;
-
 namespace VelviVex;
 
 /// <summary>
