@@ -582,9 +582,7 @@ namespace VelviVex
 
                     // The batch returns last_insert_rowid() from the same connection, which gives
                     // the id of the row just inserted here.
-                    var newIdObj = command.ExecuteScalar();
-
-                    bookEntryId = System.Convert.ToInt64(newIdObj);
+                    bookEntryId = System.Convert.ToInt64(command.ExecuteScalar());
 
                     using (var updateDocumentCommand = connection.CreateCommand())
                     {
@@ -952,7 +950,7 @@ namespace VelviVex
                                 reader.GetString(4)
                             ),
                             DueDate = reader.IsDBNull(5)
-                                ? (System.DateTime?)null
+                                ? null
                                 : System.DateTime.Parse(reader.GetString(5)),
                             Subject = GetString(reader, 6),
                             PersonInCharge = GetString(reader, 7),

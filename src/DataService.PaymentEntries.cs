@@ -872,11 +872,11 @@ namespace VelviVex
 
                         // When the invoice has no book entry, any entry linked to the payment is
                         // treated as payment-owned and deleted.
-                        bool isBookGenerated =
+                        bool isInvoiceBookEntry =
                             documentBookEntryId.HasValue
                             && documentBookEntryId.Value == bookEntryId.Value;
 
-                        if (!isBookGenerated)
+                        if (!isInvoiceBookEntry)
                         {
                             DeleteBookEntryInsideTransaction(
                                 connection, transaction, bookEntryId.Value);

@@ -958,7 +958,7 @@ namespace VelviVex
             TableRow headerRow =
                 new TableRow();
 
-            var customerAddressText =
+            var customerCompanyName =
                 customer.CompanyName
                 ?? "";
 
@@ -975,7 +975,7 @@ namespace VelviVex
                 ?? "";
 
             var deliveryCustomerText =
-                customerAddressText;
+                customerCompanyName;
 
             if (!string.IsNullOrWhiteSpace(customerDepartment))
             {

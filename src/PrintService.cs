@@ -168,8 +168,8 @@ namespace VelviVex
             }
 
             // This one row group holds the header and all data rows alike.
-            var header = new TableRowGroup();
-            table.RowGroups.Add(header);
+            var group = new TableRowGroup();
+            table.RowGroups.Add(group);
 
             var headerRow = new TableRow();
 
@@ -189,7 +189,7 @@ namespace VelviVex
 
             headerRow.Cells.Add(CreateCell("備考", true));
 
-            header.Rows.Add(headerRow);
+            group.Rows.Add(headerRow);
 
             decimal totalIncome = 0;
             decimal totalExpense = 0;
@@ -242,7 +242,7 @@ namespace VelviVex
                 row.Cells.Add(
                     CreateCell(entry.Note ?? ""));
 
-                header.Rows.Add(row);
+                group.Rows.Add(row);
 
                 // Only the types 収入 and 支出 count toward the totals; an entry with any other type
                 // is still printed as a row but left out of both sums.

@@ -618,20 +618,20 @@ namespace VelviVex
                 .OrderByDescending(x => x.Key)
                 .Select(group =>
                 {
-                    decimal grossAmount =
+                    decimal netAmount =
                         group.Sum(x => x.Amount);
 
                     // The rate is a percentage, such as 10 for 10%, so the product is divided by
                     // 100.
                     decimal taxAmount = Math.Round(
-                        grossAmount * group.Key / 100m,
+                        netAmount * group.Key / 100m,
                         0,
                         MidpointRounding.AwayFromZero);
 
                     return new ReceiptTaxSummary
                     {
                         TaxRate = group.Key,
-                        GrossAmount = grossAmount + taxAmount,
+                        GrossAmount = netAmount + taxAmount,
                         TaxAmount = taxAmount
                     };
                 })
@@ -684,9 +684,9 @@ namespace VelviVex
 
             // One row with two cells. The customer name is on the left. The right cell holds the
             // number and date, then the issuer table.
-            var headerLeftGroup = new TableRowGroup();
+            var headerGroup = new TableRowGroup();
 
-            var headerLeftRow1 = new TableRow();
+            var headerRow = new TableRow();
 
             var customerPara = new Paragraph(
                 new Run($"{receipt.CustomerCompanyName}　御中"))
@@ -924,20 +924,20 @@ namespace VelviVex
             headerRightTable.RowGroups.Add(
                 headerRightGroup);
 
-            var headerLeftCell = new TableCell();
+            var headerRightCell = new TableCell();
 
-            headerLeftCell.Blocks.Add(issueInfoPara);
-            headerLeftCell.Blocks.Add(headerRightTable);
+            headerRightCell.Blocks.Add(issueInfoPara);
+            headerRightCell.Blocks.Add(headerRightTable);
 
-            headerLeftCell.Padding =
+            headerRightCell.Padding =
                 new Thickness(20, 0, 0, 10);
 
-            headerLeftRow1.Cells.Add(customerCell);
-            headerLeftRow1.Cells.Add(headerLeftCell);
+            headerRow.Cells.Add(customerCell);
+            headerRow.Cells.Add(headerRightCell);
 
-            headerLeftGroup.Rows.Add(headerLeftRow1);
+            headerGroup.Rows.Add(headerRow);
 
-            headerTable.RowGroups.Add(headerLeftGroup);
+            headerTable.RowGroups.Add(headerGroup);
 
             doc.Blocks.Add(headerTable);
 
